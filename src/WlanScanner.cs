@@ -111,7 +111,7 @@ namespace WifiSpotSelector
         private const uint WLAN_AVAILABLE_NETWORK_INCLUDE_ALL_MANUAL_HIDDEN_PROFILES = 0x00000002;
         private const byte NDIS_OBJECT_TYPE_DEFAULT = 0x80;
         private const byte DOT11_BSSID_LIST_REVISION_1 = 1;
-        private const ushort DOT11_SIZEOF_BSSID_LIST_REVISION_1 = 12;
+        private const ushort DOT11_SIZEOF_BSSID_LIST_REVISION_1 = 20;
 
         /// <summary>
         /// Opens a WLAN client handle, starts a scan on each adapter, waits, then lists every BSS
@@ -636,7 +636,7 @@ namespace WifiSpotSelector
             list.Header = new NDIS_OBJECT_HEADER();
             list.Header.Type = NDIS_OBJECT_TYPE_DEFAULT;
             list.Header.Revision = DOT11_BSSID_LIST_REVISION_1;
-            // The value 12 is the size of the native list with one BSSID: a 4-byte header, two
+            // The value 20 is the size of the native list with one BSSID: a 4-byte header, two
             // 4-byte counts and 6 bytes of address, with padding.
             list.Header.Size = DOT11_SIZEOF_BSSID_LIST_REVISION_1;
             list.uNumOfEntries = 1;
@@ -801,14 +801,14 @@ namespace WifiSpotSelector
         {
             switch (type)
             {
-                // FHSS and DSSS both map to 802.11b, and HR-DSSS and ERP both map to 802.11g.
+                // FHSS, DSSS and HR-DSSS map to 802.11b, and ERP maps to 802.11g.
                 // Unknown, infrared and DMG types fall through to "Unknown".
                 case DOT11_PHY_TYPE.dot11_phy_type_fhss:
                 case DOT11_PHY_TYPE.dot11_phy_type_dsss:
+                case DOT11_PHY_TYPE.dot11_phy_type_hrdsss:
                     return "802.11b";
                 case DOT11_PHY_TYPE.dot11_phy_type_ofdm:
                     return "802.11a";
-                case DOT11_PHY_TYPE.dot11_phy_type_hrdsss:
                 case DOT11_PHY_TYPE.dot11_phy_type_erp:
                     return "802.11g";
                 case DOT11_PHY_TYPE.dot11_phy_type_ht:
