@@ -466,11 +466,10 @@ namespace WifiSpotSelector
             {
                 int dataSize;
                 WLAN_OPCODE_VALUE_TYPE opCodeValue;
-                Guid guidValue = interfaceGuid;
 
                 uint queryResult = NativeWifi.WlanQueryInterface(
                     clientHandle,
-                    ref guidValue,
+                    ref interfaceGuid,
                     WLAN_INTF_OPCODE.wlan_intf_opcode_current_connection,
                     IntPtr.Zero,
                     out dataSize,
@@ -520,10 +519,9 @@ namespace WifiSpotSelector
 
             try
             {
-                Guid guidValue = interfaceGuid;
                 uint result = NativeWifi.WlanGetAvailableNetworkList(
                     clientHandle,
-                    ref guidValue,
+                    ref interfaceGuid,
                     WLAN_AVAILABLE_NETWORK_INCLUDE_ALL_ADHOC_PROFILES | WLAN_AVAILABLE_NETWORK_INCLUDE_ALL_MANUAL_HIDDEN_PROFILES,
                     IntPtr.Zero,
                     out availablePtr
